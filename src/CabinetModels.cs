@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Syratix;
@@ -27,3 +28,21 @@ internal sealed record PaymentMethod(
     long Minimum,
     long Maximum,
     PaymentOption[] Options);
+
+internal sealed record MeteredTicket(string Ticket, int Seconds)
+{
+    /// <summary>
+    /// Reads the reply of native/metered/ticket: a non-empty ticket and a whole number of seconds
+    /// above zero. Anything else throws JsonException.
+    /// </summary>
+    internal static MeteredTicket Parse(JsonElement root)
+    {
+        if (root.ValueKind != JsonValueKind.Object ||
+            !root.TryGetProperty("ticket", out var ticket) || ticket.ValueKind != JsonValueKind.String ||
+            string.IsNullOrEmpty(ticket.GetString()) ||
+            !root.TryGetProperty("expires_in", out var expires) || expires.ValueKind != JsonValueKind.Number ||
+            !expires.TryGetInt32(out int seconds) || seconds < 1)
+            throw new JsonException("Некорректный билет сервера.");
+        return new(ticket.GetString()!, seconds);
+    }
+}

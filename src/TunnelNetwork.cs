@@ -89,3 +89,5 @@ internal sealed record TunnelNetwork(IPAddress Address, string OutboundInterface
         return (int)type == 53 || type == NetworkInterfaceType.Tunnel;
     }
 }
+
+internal sealed class TunnelSetupException(string message) : Exception(message);
