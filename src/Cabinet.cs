@@ -63,7 +63,8 @@ internal sealed record HourlyTariff(bool Enabled, bool Available, long? Rate, lo
 /// <summary>HTTP client for the native cabinet API with one-time refresh tokens.</summary>
 internal sealed class Cabinet
 {
-    private const string Origin = "https://cabinet.syratix.info";
+    private static readonly string Origin =
+        Environment.GetEnvironmentVariable("CABINET_ORIGIN") ?? "https://cabinet.syratix.info";
 
     /// <summary>
     /// One client is shared by all calls. With redirects off, a 3xx reply is not followed and fails
@@ -79,7 +80,7 @@ internal sealed class Cabinet
         // The trailing slash matters: relative paths such as "native/account/login" are appended
         // under /api/cabinet/ instead of replacing its last segment, so request paths must not
         // start with a slash.
-        BaseAddress = new("https://cabinet.syratix.info/api/cabinet/"),
+        BaseAddress = new(Origin + "/api/cabinet/"),
         Timeout = TimeSpan.FromSeconds(20)
     };
 

@@ -28,18 +28,18 @@ internal sealed class CabinetSession
 
     internal async Task<T> Authorized<T>(Func<string, Task<T>> operation)
     {
+        var stale = current;
         try
         {
-            return await operation(current.AccessToken);
+            return await operation(stale.AccessToken);
         }
         catch (HttpRequestException error)
             when (error.StatusCode == HttpStatusCode.Unauthorized)
         {
-            var stale = current;
             await refreshLock.WaitAsync();
             try
             {
-                // If another caller refreshed while this one waited on the lock, its tokens are
+                // If another caller refreshed since this one read its tokens, those tokens are
                 // reused rather than spending the refresh token a second time.
                 if (current == stale)
                 {
