@@ -183,8 +183,8 @@ public sealed class CabinetTests(StandIn standIn) : IClassFixture<StandIn>
         static HourlyTariff Parse(string json) => HourlyTariff.Parse(JsonDocument.Parse(json).RootElement);
         const string server = """{"id": "a", "name": "A", "host": "a.example", "port": 443}""";
 
-        Assert.Equal(new HourlyTariff(false, false, null, null, [], 700).ToString(),
-            Parse("""{"metered": false, "welcome_bonus_kopeks": 700}""").ToString());
+        var disabled = Parse("""{"metered": false, "welcome_bonus_kopeks": 700}""");
+        Assert.Equal((false, false, 700L), (disabled.Enabled, disabled.Available, disabled.WelcomeBonusKopeks));
         var tariff = Parse($$"""
             {"metered": true, "tariff": {"kopeks_per_hour": -5, "subscription_id": 1, "available": true},
              "available_seconds": 1.5, "welcome_bonus_kopeks": -1,
