@@ -38,6 +38,10 @@ internal static class ConsoleTunnelProcess {
                 StandardError = inheritedOutput.DangerousGetHandle()
             };
 
+            // RequestStop leaves this process ignoring Ctrl+C, and a child inherits that. Clear it
+            // here, once the earlier event has long arrived, so this child stops on Ctrl+C.
+            SetConsoleCtrlHandler(nint.Zero, false);
+
             // CreateProcess may write into the command line buffer, so it must be mutable.
             StringBuilder commandLine = new($"\"{executable}\" run -format json -config stdin:");
             // 0x4 creates the child suspended, so it is in the job before any of its code runs.
