@@ -45,7 +45,6 @@ internal sealed record TunnelNetwork(IPAddress Address, string OutboundInterface
             .Select(entry => (entry.Address, entry.PrefixLength))];
         NetworkInterface? outbound = adapters
             .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up)
-            .ToArray()
             .Where(adapter => !IsTunnel(adapter)
                 && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback
                 && adapter.GetIPProperties().GatewayAddresses.Any(gateway => !gateway.Address.Equals(IPAddress.Any)
