@@ -148,13 +148,13 @@ internal sealed class Cabinet
         using var json = await Request(HttpMethod.Get, "auth/me", token: accessToken);
         var root = json.RootElement;
         // Native cabinet sessions use the short account number, not the internal id.
-        string? username = PublicNumber(root, "account_number") ?? PublicNumber(root, "username");
+        string? number = PublicNumber(root, "account_number") ?? PublicNumber(root, "username");
         string? email = root.TryGetProperty("email", out var value) &&
             value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         bool? emailVerified = root.TryGetProperty("email_verified", out var verified) &&
             (verified.ValueKind is JsonValueKind.True or JsonValueKind.False)
             ? verified.GetBoolean() : null;
-        return new(username, email, emailVerified);
+        return new(number, email, emailVerified);
     }
 
     internal static async Task<string?> ReadAccountNumber(string accessToken)
